@@ -49,9 +49,6 @@ namespace Tools
             catch (System.Exception ex)
             {
                 bolResult = false;
-                // Rethrowing with "throw ex" resets the stack trace, and the false assigned above
-                // is never returned.
-                throw ex;
             }
 
             return bolResult;
