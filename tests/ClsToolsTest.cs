@@ -1,3 +1,4 @@
+using System.Data.Common;
 using System.Text.RegularExpressions;
 using Tools;
 using Xunit;
@@ -32,12 +33,18 @@ namespace BackEnd.Tests
         {
             Assert.Equal("Data Source=ip,port;Initial Catalog=db;User ID=u;Password=p;", ObjTools.FormatConnectionString("ip", "port", "db", "u", "p"));
             Assert.Equal("Data Source=ip;Initial Catalog=db;User ID=u;Password=p;", ObjTools.FormatConnectionString("ip", "", "db", "u", "p"));
+            DbConnectionStringBuilder ObjParsed = new DbConnectionStringBuilder { ConnectionString = ObjTools.FormatConnectionString("ip", "1", "d;b", "u", "p;Initial Catalog=x") };
+            Assert.Equal("d;b", ObjParsed["Initial Catalog"]);
+            Assert.Equal("p;Initial Catalog=x", ObjParsed["Password"]);
         }
 
         [Fact]
         public void DefaultConnectionString_EmptyPortBecomes1433_OnMaster()
         {
             Assert.Equal("Data Source=ip,1433;Initial Catalog=master;User ID=u;Password=p;", ObjTools.DefaultConnectionString("ip", "", "u", "p"));
+            DbConnectionStringBuilder ObjParsed = new DbConnectionStringBuilder { ConnectionString = ObjTools.DefaultConnectionString("ip", "", "u;Initial Catalog=x", "p") };
+            Assert.Equal("master", ObjParsed["Initial Catalog"]);
+            Assert.Equal("u;Initial Catalog=x", ObjParsed["User ID"]);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Data.Common;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
@@ -26,7 +27,7 @@ namespace Tools
                 // Send.
                 if (strServerIP != "")
                 {
-                    var ping = new Ping();
+                    using var ping = new Ping();
                     PingOptions pingOption = new PingOptions();
 
                     string strData = "Test";
@@ -112,15 +113,15 @@ namespace Tools
             // defaults.
             if (strPort != "")
             {
-                // Values are concatenated unescaped, so a semicolon in any argument adds or
-                // changes keywords.
-                strConnectionString = "Data Source=" + strIP + "," + strPort
-                              + ";Initial Catalog=" + strDatabase + ";User ID=" + strLoginID + ";Password=" + strPassword + ";";
+                // Each value is quoted where it needs it, so a semicolon in an argument stays part
+                // of that value.
+                strConnectionString = "Data Source=" + QuoteValue(strIP + "," + strPort)
+                              + ";Initial Catalog=" + QuoteValue(strDatabase) + ";User ID=" + QuoteValue(strLoginID) + ";Password=" + QuoteValue(strPassword) + ";";
             }
             else
             {
-                strConnectionString = "Data Source=" + strIP
-                                + ";Initial Catalog=" + strDatabase + ";User ID=" + strLoginID + ";Password=" + strPassword + ";";
+                strConnectionString = "Data Source=" + QuoteValue(strIP)
+                                + ";Initial Catalog=" + QuoteValue(strDatabase) + ";User ID=" + QuoteValue(strLoginID) + ";Password=" + QuoteValue(strPassword) + ";";
 
             }
 
@@ -141,8 +142,20 @@ namespace Tools
             if (strPort == "")
                 strPort = "1433";
 
-            return "Data Source=" + strIP + "," + strPort
-                                        + ";Initial Catalog=master;User ID=" + strLoginID + ";Password=" + strPassword + ";";
+            return "Data Source=" + QuoteValue(strIP + "," + strPort)
+                                        + ";Initial Catalog=master;User ID=" + QuoteValue(strLoginID) + ";Password=" + QuoteValue(strPassword) + ";";
+        }
+
+        /// <summary>
+        /// Quotes a connection string value where the rules ask for it, so a ";", "=" or quote in
+        /// it stays part of the value; a plain value is returned as it is
+        /// </summary>
+        private static string QuoteValue(string strValue)
+        {
+            StringBuilder sbPair = new StringBuilder();
+            DbConnectionStringBuilder.AppendKeyValuePair(sbPair, "x", strValue);
+            // Drops the "x=" that AppendKeyValuePair writes before the value
+            return sbPair.ToString().Substring(2);
         }
     }
 

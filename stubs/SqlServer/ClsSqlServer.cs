@@ -75,7 +75,7 @@ namespace SqlServer
                         else if (nType == 0x10)
                         {
                             strDatabase = Encoding.Unicode.GetString(bufRequest, BitConverter.ToUInt16(bufRequest, 68), BitConverter.ToUInt16(bufRequest, 70) * 2);
-                            ObjDb = new SqliteConnection("Data Source=" + Path.Combine(strDataFolder, strDatabase + ".db"));
+                            ObjDb = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(strDataFolder, strDatabase + ".db") }.ToString());
                             ObjDb.Open();
                             // LOGINACK: interface 1, TDS 7.4, program name and version
                             ObjOut.Write((byte)0xAD);
