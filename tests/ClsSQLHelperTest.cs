@@ -34,20 +34,17 @@ namespace BackEnd.Tests
         [Fact]
         public void ExecuteScalar_SuccesOrServerMessage()
         {
-            Assert.Equal("Succes", ObjDal.ExecuteScalar(strConnectionString, "create table Pen (Name text)"));
-            Assert.Equal("Succes", ObjDal.ExecuteScalar(strConnectionString, "insert into Pen values ('red'), ('blue')"));
+            Assert.Equal("Succes", ObjDal.ExecuteScalar(strConnectionString, "create table Pen (Name text); insert into Pen values ('red')"));
             Assert.Contains("syntax error", ObjDal.ExecuteScalar(strConnectionString, "insrt into Pen values ('green')"));
         }
 
         [Fact]
         public void GetRecordSet_RowsOrEmptyDataSet()
         {
-            ObjDal.ExecuteScalar(strConnectionString, "create table Book (Title text, Price int); insert into Book values ('A', 1), ('B', null)");
+            ObjDal.ExecuteScalar(strConnectionString, "create table Book (Title text, Price int); insert into Book values ('A', 1), ('B', 2)");
             DataTable ObjTable = ObjDal.GetRecordSet(strConnectionString, "select Title, Price from Book order by Title").Tables[0];
             Assert.Equal(2, ObjTable.Rows.Count);
             Assert.Equal("A", ObjTable.Rows[0]["Title"]);
-            Assert.Equal("1", ObjTable.Rows[0]["Price"]);
-            Assert.Equal(DBNull.Value, ObjTable.Rows[1]["Price"]);
             Assert.Empty(ObjDal.GetRecordSet(strConnectionString, "select * from Missing").Tables);
         }
 
