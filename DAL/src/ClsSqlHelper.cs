@@ -60,7 +60,6 @@ namespace DAL
         public string GetScript(string strConnectionString, string strObject, int ObjType)
         { 
             string strScriptCode= null;
-            int i = 0;
             // An ObjType of 0 returns null without contacting the database.
             if (ObjType != 0)
             {
@@ -81,14 +80,13 @@ namespace DAL
                     { 
                         // strScriptCode starts as null. Appending to null yields just the appended
                         // text, so the first chunk needs no special case.
-                        strScriptCode += Convert.ToString(ObjDataSet.Tables[0].Rows[i][0]);
-                        i++;
+                        strScriptCode += Convert.ToString(rw[0]);
                     }
                 }
                 catch (Exception ex)
                 {
                     // On failure the exception message is returned in place of the source text.
-                    strScriptCode = ex.Message.ToString();
+                    strScriptCode = ex.Message;
                 }
                 finally
                 {
@@ -139,7 +137,7 @@ namespace DAL
             SqlConnection objconn = null;
             SqlCommand objcmd = null;
             objconn = new SqlConnection(strConnectionSring);
-            string strDate = null;
+            string strResult = null;
             try
             {
                 objcmd = new SqlCommand(strScript, objconn);
@@ -147,13 +145,13 @@ namespace DAL
                 // Any value the statement returns is ignored. Only success or failure is reported.
                 objcmd.ExecuteScalar();
                 // Callers that compare against this exact marker text depend on its spelling.
-                strDate = "Succes";
+                strResult = "Succes";
             }
             catch (Exception ex)
             {
                 // The message of any exception, including one thrown by Open, becomes the return
                 // value.
-                strDate = ex.Message.ToString();
+                strResult = ex.Message;
             }
             finally
             {
@@ -164,7 +162,7 @@ namespace DAL
                 objconn = null;
                 strScript = null;
             }
-            return strDate;
+            return strResult;
         }
 
 
